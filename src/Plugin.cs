@@ -87,6 +87,7 @@ public sealed class Plugin : BaseUnityPlugin
         Overlay.LateUpdate(CameraController.IsActive);
         Xray.LateUpdate(CameraController.IsActive);
         HudManager.LateUpdate(CameraController.IsActive);
+        SummitRoster.LateUpdate(CameraController.IsActive);
     }
 
     private void OnDestroy()

@@ -17,7 +17,6 @@ namespace Photon.Realtime
         public string NickName { get; set; }
         public string UserId { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public bool IsLocal => Pun.PhotonNetwork.LocalPlayer == this;
         public bool IsMasterClient => Pun.PhotonNetwork.MasterClient == this;
 
         // Merges the given properties into CustomProperties.

@@ -130,14 +130,12 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _held.Contains(key) && !_previous.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !_held.Contains(key) && _previous.Contains(key);
 
         // "Mouse X" and "Mouse Y" give this frame's mouse movement.
         public static float GetAxis(string axisName) => axisName switch
         {
             "Mouse X" => _mouse.x,
             "Mouse Y" => _mouse.y,
-            "Mouse ScrollWheel" => mouseScrollDelta.y,
             _ => 0f,
         };
     }
@@ -171,7 +169,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
@@ -189,7 +186,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get; }
         public int handle { get; }
-        public bool IsValid() => handle != 0;
 
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);

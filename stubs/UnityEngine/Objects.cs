@@ -74,8 +74,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal void MarkDestroyed()
         {
             destroyed = true;
@@ -100,9 +98,6 @@ namespace UnityEngine
             if (original is GameObject) return copy as T;
             return copy.GetComponent(original.GetType()) as T;
         }
-
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            Live.Values.OfType<T>().Where(o => (o as Component)?.gameObject.activeInHierarchy ?? !(o is GameObject g) || g.activeInHierarchy).ToArray();
     }
 
     // Marks a component type that needs another one on the same GameObject.
@@ -432,8 +427,6 @@ namespace UnityEngine
             return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
         }
 
-        public void Translate(Vector3 translation) => position += translation;
-
         public Transform Find(string path)
         {
             Transform current = this;
@@ -455,8 +448,6 @@ namespace UnityEngine
             siblings.Remove(this);
             siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public bool IsChildOf(Transform other)
         {
@@ -590,8 +581,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   :   Unity Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning:   Unity Log] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  :   Unity Log] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Error  :   Unity Log] " + exception);
     }

@@ -8,8 +8,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
@@ -36,7 +34,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -46,9 +43,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public Material[] sharedMaterials { get => _materials; set => _materials = value ?? new Material[0]; }
-        public Material[] materials { get => _materials; set => sharedMaterials = value; }
         public Material sharedMaterial { get => _materials.FirstOrDefault(); set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -80,7 +75,6 @@ namespace UnityEngine
 
     public sealed class TrailRenderer : Renderer
     {
-        public float time { get; set; } = 5f;
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -102,19 +96,16 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        private readonly Dictionary<string, float> _values = new Dictionary<string, float>();
+        private readonly Dictionary<string, int> _values = new Dictionary<string, int>();
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : string.Empty; }
-        public Material(Material source) : this(source.shader) { color = source.color; renderQueue = source.renderQueue; }
 
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public int renderQueue { get; set; } = 2000;
 
         public void SetInt(string propertyName, int value) => _values[propertyName] = value;
-        public void SetFloat(string propertyName, float value) => _values[propertyName] = value;
-        public int GetInt(string propertyName) => (int)GetFloat(propertyName);
-        public float GetFloat(string propertyName) => _values.TryGetValue(propertyName, out float value) ? value : 0f;
+        public int GetInt(string propertyName) => _values.TryGetValue(propertyName, out int value) ? value : 0;
     }
 
     public enum TextureFormat
@@ -161,19 +152,12 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
 
-        public Color GetPixel(int x, int y)
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            return _pixels[y * width + x];
-        }
-
+        // Uploads the pixels; nothing is drawn here.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            if (makeNoLongerReadable) isReadable = false;
         }
     }
 
@@ -237,15 +221,6 @@ namespace UnityEngine
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo)
-        {
-            RaycastHit[] hits = RaycastAll(start, end - start, Vector3.Distance(start, end));
-            hitInfo = hits.FirstOrDefault();
-            return hits.Length > 0;
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, out _);
 
         // Slab test of a ray against an axis-aligned box.
         private static bool Intersect(Bounds box, Vector3 origin, Vector3 dir, out float distance)

@@ -124,7 +124,6 @@ namespace TMPro
         }
 
         public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
 
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
 

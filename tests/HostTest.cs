@@ -28,11 +28,13 @@ namespace PeakSpectatorMode.Tests
             foreach (string line in lines) Host.Execute(line);
         }
 
+        // An exception in a frame is logged by the engine and the frame goes on; a test that saw one fails.
         public void Dispose()
         {
             Host?.Dispose();
             Console.SetOut(_console);
             Directory.Delete(ConfigDir, true);
+            Xunit.Assert.DoesNotContain("[Error  :   Unity Log]", Output.ToString());
         }
     }
 }

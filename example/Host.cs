@@ -110,12 +110,12 @@ namespace Example
             }
         }
 
-        // Destroys the plug-ins' objects, so that their OnDestroy runs.
+        // Destroys the plug-ins' objects in reverse load order, so that their OnDestroy runs before that of the plug-ins they depend on.
         public void Dispose()
         {
             if (Quit) return;
             Quit = true;
-            foreach (BaseUnityPlugin plugin in _plugins)
+            foreach (BaseUnityPlugin plugin in Enumerable.Reverse(_plugins))
             {
                 if (plugin != null) Object.Destroy(plugin.gameObject);
             }

@@ -19,6 +19,17 @@ namespace PeakSpectatorMode.Tests
             Assert.Contains("godcam=off", Output.ToString());
         }
 
+        [Fact]
+        public void AltEasesTheSpeedDownAndShiftTakesATenthOfFastSpeed()
+        {
+            Start();
+            Run("local Me 0 0 0", "frame F3", "frame LeftAlt x60");
+            Assert.Equal(12f * 0.33f, God.force, 2);
+            Configuration.FastSpeed.Value = 200f;
+            Run("frame LeftShift x60");
+            Assert.Equal(20f, God.force, 2);
+        }
+
         [Theory]
         [InlineData("LeftAlt")]
         [InlineData("RightAlt")]

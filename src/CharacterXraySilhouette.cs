@@ -74,14 +74,15 @@ namespace PeakSpectatorMode
 
         private void AddLayer(Renderer body, string prefix, float opacity)
         {
-            Mesh mesh = body is SkinnedMeshRenderer skinned ? skinned.sharedMesh : body.GetComponent<MeshFilter>()?.sharedMesh;
+            SkinnedMeshRenderer source = body as SkinnedMeshRenderer;
+            Mesh mesh = source != null ? source.sharedMesh : body.GetComponent<MeshFilter>()?.sharedMesh;
             if (mesh == null) return;
 
             GameObject go = new GameObject(prefix + body.gameObject.name);
             go.layer = body.gameObject.layer;
             go.transform.SetParent(body.transform, false);
             Renderer copy;
-            if (body is SkinnedMeshRenderer source)
+            if (source != null)
             {
                 // Sharing the bones keeps the copy in the body's pose.
                 SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();

@@ -147,11 +147,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
 
@@ -167,12 +164,10 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : string.Empty };
+            return new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : string.Empty };
         }
     }
 

@@ -13,6 +13,7 @@ internal sealed class PeakTrailsCompatibility
     private bool _initAttempted;
     private bool _available;
     private bool _overrideVisible;
+    private bool? _savedShowTrails;
     private bool _loggedMissing;
 
     internal PeakTrailsCompatibility(Harmony harmony)
@@ -50,9 +51,20 @@ internal sealed class PeakTrailsCompatibility
 
         if (!spectatorActive)
         {
-            // Leaving spectator resets the toggle, so each session starts with trails hidden.
+            // Leaving spectator resets the toggle, so each session starts with trails hidden, and
+            // gives back the trail setting that the player had before the session.
             _overrideVisible = false;
+            if (_savedShowTrails.HasValue)
+            {
+                SetShowTrails(_savedShowTrails.Value);
+                _savedShowTrails = null;
+            }
             return;
+        }
+
+        if (!_savedShowTrails.HasValue)
+        {
+            _savedShowTrails = (bool)_showTrailsField.GetValue(null);
         }
 
         if (UnityEngine.Input.GetKeyDown(Configuration.PeakTrailsToggleKey.Value))

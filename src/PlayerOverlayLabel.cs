@@ -147,6 +147,7 @@ namespace PeakSpectatorMode
             {
                 string plainName = StripColorTags(rawName);
                 string newText = string.Format(
+                    System.Globalization.CultureInfo.InvariantCulture,
                     "<size={0}>{1}</size>\n<size={2}>{3}m</size>",
                     nameFontSize, plainName, heightFontSize, height);
                 _mainText.text = newText;

@@ -60,9 +60,9 @@ namespace PeakSpectatorMode
         {
             if (_hostStarImage != null) return _hostStarImage;
             // The probed flag is set only on success, so a failed search is retried on the next
-            // call. Once a found image has been destroyed, this returns null without searching
-            // again.
-            if (_hostStarProbed && _hostStarImage == null) return null;
+            // call. Once a found image has been destroyed, as when the game rebuilds its name UI,
+            // the flag is cleared and the search runs again.
+            if (_hostStarProbed && _hostStarImage == null) _hostStarProbed = false;
             UIPlayerNames names = GUIManager.instance != null ? GUIManager.instance.playerNames : null;
             PlayerName[] pn = names != null ? names.playerNameText : null;
             if (pn == null) return null;

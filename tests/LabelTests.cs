@@ -114,6 +114,19 @@ namespace PeakSpectatorMode.Tests
             Assert.Equal("Audio2", Icon("Ann", "SpeakerIcon"));
             Run("frame x10");
             Assert.Equal("Audio0", Icon("Ann", "SpeakerIcon"));
+
+            // The game rebuilds its name UI: the new star is found.
+            Sprite star = Sprite.Create(new Texture2D(32, 32) { name = "HostStar" }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+            foreach (PlayerName entry in GUIManager.instance.playerNames.playerNameText)
+            {
+                Object.Destroy(entry.hostStar);
+                entry.hostStar = new GameObject("HostStar", typeof(RectTransform), typeof(Image));
+                entry.hostStar.transform.SetParent(entry.transform, false);
+                entry.hostStar.GetComponent<Image>().sprite = star;
+            }
+            Run("frame");
+            Assert.Same(star, Label("Ann").Find("TextGroup/TextSubGroup/HostCrown").GetComponent<Image>().sprite);
+            Assert.Equal("HostStar", Icon("Ann", "HostCrown"));
         }
     }
 }

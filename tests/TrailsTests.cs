@@ -34,13 +34,15 @@ namespace PeakSpectatorMode.Tests
         }
 
         [Fact]
-        public void EverySessionStartsHiddenEvenWhenTheUserHadThemOn()
+        public void EverySessionStartsHiddenAndLeavingGivesBackTheUsersSetting()
         {
             Begin();
             Run("frame F3", "frame", "frame R", "frame", "frame Escape", "frame");
-            Assert.True(Shown);
-            Run("frame F3", "frame");
             Assert.False(Shown);
+            Run("frame T", "frame", "frame F3", "frame");
+            Assert.False(Shown);
+            Run("frame Escape", "frame");
+            Assert.True(Shown);
         }
 
         [Fact]

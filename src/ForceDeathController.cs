@@ -52,7 +52,7 @@ internal sealed class ForceDeathController
         _holdTime += Time.unscaledDeltaTime;
         // The total hold is 3 seconds. Progress is clamped, so the displayed time stops at
         // 3.0/3.0s.
-        float total = Mathf.Max(1f, 3f);
+        float total = Mathf.Max(1f, Configuration.ForcedDeathHoldSeconds);
         float progress = Mathf.Clamp01(_holdTime / total);
         // Fades in at 8 alpha per second, so it goes from hidden to fully shown in about 0.125 s.
         _group!.alpha = Mathf.MoveTowards(_group.alpha, 1f, Time.unscaledDeltaTime * 8f);

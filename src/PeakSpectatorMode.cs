@@ -401,7 +401,7 @@ namespace PeakSpectatorMode
             _scrollFovTarget += (-Input.mouseScrollDelta.y) * 2f * fovEase;
             _scrollFovTarget = Mathf.Clamp(_scrollFovTarget, 1f, 120f);
             // Middle mouse returns the scroll target to the FOV captured on activation.
-            if (Input.GetKeyDown(KeyCode.Mouse2))
+            if (Input.GetKeyDown(Configuration.ResetZoomKey))
             {
                 _scrollFovTarget = Mathf.Clamp(_defaultFov, 1f, 120f);
             }
@@ -413,7 +413,7 @@ namespace PeakSpectatorMode
             {
                 desiredFov = CalculateZoomFov(_scrollFovTarget, Configuration.TelescopeMultiplier.Value);
             }
-            float fovLag = Mathf.Max(0.01f, 8f);
+            float fovLag = Mathf.Max(0.01f, Configuration.TelescopeTransitionSpeed);
             mainCamera.cam.fieldOfView = Mathf.Lerp(currentFov, desiredFov, Time.unscaledDeltaTime * fovLag);
             // The godcam field receives the scroll target, not the telescope FOV.
             _targetFovField?.SetValue(godCam, _scrollFovTarget);

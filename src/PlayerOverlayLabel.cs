@@ -128,7 +128,7 @@ namespace PeakSpectatorMode
 
             // The phase comes from the instance id so labels don't bob in step. Amplitude is 7 px
             // and the period is 2π / 1.15, about 5.5 s.
-            float bobOffset = Mathf.Sin(Time.time * 1.15f + _character.GetInstanceID() * 0.031f) * 7f;
+            float bobOffset = Mathf.Sin(Time.time * Configuration.FloatSpeed + _character.GetInstanceID() * 0.031f) * Configuration.FloatAmplitude;
             if (!_root.activeSelf)
             {
                 _root.SetActive(true);
@@ -270,7 +270,7 @@ namespace PeakSpectatorMode
         {
             if (_followIndicator == null) return;
 
-            float fadeSpeed = Mathf.Max(0.01f / 0.5f, 5f);
+            float fadeSpeed = Mathf.Max(0.01f / 0.5f, Configuration.OverlayFadeSpeed);
             float target = wantVisible ? 1f : 0f;
             _followIndicatorAlpha = Mathf.MoveTowards(
                 _followIndicatorAlpha, target, fadeSpeed * Time.unscaledDeltaTime);
@@ -363,7 +363,7 @@ namespace PeakSpectatorMode
             SpectatorArrowStyle arrowStyle = Configuration.HeadArrowStyle != null
                 ? (SpectatorArrowStyle)Configuration.HeadArrowStyle.Value
                 : SpectatorArrowStyle.RoundedGlass;
-            Vector2 nameOffset = new Vector2(0f, 0f);
+            Vector2 nameOffset = new Vector2(0f, Configuration.LabelTextOffsetY);
             // The Max guards the division below against zero or negative font sizes.
             float avgSize = Mathf.Max(1f, (Configuration.NameFontSize.Value + Configuration.HeightFontSize.Value) * 0.5f);
             // Larger text gets tighter spacing. Average 20 gives 4, average 10 gives 11, and
@@ -372,7 +372,7 @@ namespace PeakSpectatorMode
             _mainText.rectTransform.anchoredPosition = nameOffset;
             _mainText.lineSpacing = lineSpacing;
 
-            Vector2 arrowPosition = new Vector2(0, -38f);
+            Vector2 arrowPosition = new Vector2(0, Configuration.LabelArrowOffsetY);
             RectTransform outlineRect = _arrowOutline.rectTransform;
             outlineRect.sizeDelta = GetArrowOutlineSize(arrowStyle);
             outlineRect.anchoredPosition = arrowPosition;
@@ -557,7 +557,7 @@ namespace PeakSpectatorMode
             }
 
             float target = anyVisible ? 1f : 0f;
-            float fadeSpeed = Mathf.Max(0.01f, 5f);
+            float fadeSpeed = Mathf.Max(0.01f, Configuration.OverlayFadeSpeed);
             // At 5 per second a full fade from 0 to 1 takes 0.2 s on unscaled time, so pausing or
             // slowing the game does not stop it.
             _group.alpha = Mathf.MoveTowards(_group.alpha, target, Time.unscaledDeltaTime * fadeSpeed);
@@ -593,7 +593,7 @@ namespace PeakSpectatorMode
             // The anchor sits lower and is pulled toward the camera as the view turns top-down. A
             // camera level with the head gives topDown 0: 1.15 up and no pull. A camera straight
             // above gives topDown 1: 0.45 up plus 0.4 toward the camera, 0.85 up in all.
-            Vector3 anchor = head + Vector3.up * Mathf.Lerp(1.15f, 0.45f, topDown) + toCameraDir * 0.4f * topDown;
+            Vector3 anchor = head + Vector3.up * Mathf.Lerp(1.15f, 0.45f, topDown) + toCameraDir * Configuration.LabelCameraForwardOffset * topDown;
             Vector3 projected = camera.WorldToScreenPoint(anchor);
             if (projected.z <= 0f)
             {
@@ -605,7 +605,7 @@ namespace PeakSpectatorMode
             // Farther characters get a taller lift. Depth 25 or less gives 48 px, 180 or more
             // gives 84 px, and 102.5 gives factor 0.5 and 66 px.
             float distanceFactor = Mathf.InverseLerp(25f, 180f, projected.z);
-            float lift = 48f + 36f * distanceFactor;
+            float lift = Configuration.LabelScreenPadding + Configuration.LabelDistanceScreenPadding * distanceFactor;
 
             Rect bounds;
             if (TryGetCharacterScreenBounds(camera, out bounds))
@@ -778,7 +778,7 @@ namespace PeakSpectatorMode
                 meters = character.refs.hip.Rig.position.y * CharacterStats.unitsToMeters;
             }
 
-            meters = Mathf.Clamp(meters, 0f, 1920f);
+            meters = Mathf.Clamp(meters, 0f, Configuration.MaxPeakHeightMeters);
             return Mathf.RoundToInt(meters);
         }
 

@@ -64,7 +64,7 @@ namespace PeakSpectatorMode
 
             bool occlusionDue = Time.time >= _nextCheckTime;
             // Occlusion checks run at most every 0.12 s; updates in between pass false.
-            if (occlusionDue) _nextCheckTime = Time.time + 0.12f;
+            if (occlusionDue) _nextCheckTime = Time.time + Configuration.XrayOcclusionCheckInterval;
 
             _keyBuffer.Clear();
             // The keys are copied because removing from the dictionary while enumerating it would

@@ -12,7 +12,7 @@ namespace PeakSpectatorMode
         /// PlayerOverlayLabel leaves renderers on objects with this name prefix out of the body
         /// bounds.
         /// </summary>
-        private const string ObjectPrefix = "PeakSpectatorXray";
+        internal const string ObjectPrefix = "PeakSpectatorXray";
 
         private readonly Character _character;
         private readonly List<Renderer> _renderers = new List<Renderer>();

@@ -67,7 +67,7 @@ internal sealed class PeakTrailsCompatibility
             _savedShowTrails = (bool)_showTrailsField.GetValue(null);
         }
 
-        if (UnityEngine.Input.GetKeyDown(Configuration.PeakTrailsToggleKey.Value))
+        if (Input.GetKeyDown(Configuration.PeakTrailsToggleKey.Value))
         {
             _overrideVisible = !_overrideVisible;
         }

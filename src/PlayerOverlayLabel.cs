@@ -71,17 +71,9 @@ namespace PeakSpectatorMode
             _group.alpha = 0f;
 
             _textGroupRect = CreateGroup("TextGroup", new Vector2(420, 120), Vector2.zero);
-            {
-                var result = CreateSubGroup("TextSubGroup", _textGroupRect);
-                _textSubGroupRect = result.rect;
-                _textGroup = result.cg;
-            }
+            (_textSubGroupRect, _textGroup) = CreateSubGroup("TextSubGroup", _textGroupRect);
             // 箭頭群組
-            {
-                var result = CreateSubGroup("ArrowSubGroup", _textGroupRect);
-                _arrowSubGroupRect = result.rect;
-                _arrowGroup = result.cg;
-            }
+            (_arrowSubGroupRect, _arrowGroup) = CreateSubGroup("ArrowSubGroup", _textGroupRect);
             _mainText = CreateText("MainText", font, _textSubGroupRect);
             // The outline is created before the fill, so the fill is drawn on top of it as the
             // later sibling.
@@ -226,7 +218,7 @@ namespace PeakSpectatorMode
             GameObject go = new GameObject(name);
             go.layer = 5;
 
-            go.transform.SetParent(parent != null ? parent : (RectTransform)_textGroupRect, false);
+            go.transform.SetParent(parent != null ? parent : _textGroupRect, false);
             TextMeshProUGUI text = go.AddComponent<TextMeshProUGUI>();
             this.SetupTextCommon(text, font);
             return text;
@@ -237,7 +229,7 @@ namespace PeakSpectatorMode
             GameObject go = new GameObject(name);
             go.layer = 5;
 
-            go.transform.SetParent(parent != null ? parent : (RectTransform)_textGroupRect, false);
+            go.transform.SetParent(parent != null ? parent : _textGroupRect, false);
             Image image = go.AddComponent<Image>();
             // Placeholder sprite only. RefreshStyle replaces it with the configured style.
             image.sprite = GetArrowOuterSprite(SpectatorArrowStyle.RoundedGlass);
@@ -361,7 +353,7 @@ namespace PeakSpectatorMode
             }
 
             SpectatorArrowStyle arrowStyle = Configuration.HeadArrowStyle != null
-                ? (SpectatorArrowStyle)Configuration.HeadArrowStyle.Value
+                ? Configuration.HeadArrowStyle.Value
                 : SpectatorArrowStyle.RoundedGlass;
             Vector2 nameOffset = new Vector2(0f, Configuration.LabelTextOffsetY);
             // The Max guards the division below against zero or negative font sizes.
@@ -505,12 +497,12 @@ namespace PeakSpectatorMode
                 _speakerImage = _speakerObj.AddComponent<Image>();
                 _speakerImage.raycastTarget = false;
                 _speakerImage.preserveAspect = true;
-                RectTransform srt0 = _speakerImage.rectTransform;
+                RectTransform srt = _speakerImage.rectTransform;
                 Vector2 pivot = new Vector2(0.5f, 0.5f);
-                srt0.anchorMin = pivot;
-                srt0.anchorMax = pivot;
-                srt0.pivot = pivot;
-                srt0.localScale = Vector3.one;
+                srt.anchorMin = pivot;
+                srt.anchorMax = pivot;
+                srt.pivot = pivot;
+                srt.localScale = Vector3.one;
             }
 
             if (!_speakerObj.activeSelf) _speakerObj.SetActive(true);
@@ -717,7 +709,7 @@ namespace PeakSpectatorMode
             string objectName = renderer.gameObject.name;
             // Renderers on objects whose name starts with this prefix are never counted in the
             // body bounds.
-            return string.IsNullOrEmpty(objectName) || !objectName.StartsWith("PeakSpectatorXray");
+            return string.IsNullOrEmpty(objectName) || !objectName.StartsWith(CharacterXraySilhouette.ObjectPrefix);
         }
 
         private static void AddScreenPoint(Camera camera, Vector3 worldPoint, ref bool hasPoint, ref float minX, ref float minY, ref float maxX, ref float maxY)

@@ -38,7 +38,7 @@ internal sealed class SummitRosterCompatibility
     private int _canvasInstanceId;
     private GameObject _focusArrow;
 
-    private System.Type _cachedSummitRosterType;
+    private Type _cachedSummitRosterType;
     private FieldInfo _characterLabelsField;
     private Component _cachedSummitRosterInstance;
     private bool _labelMapValid;
@@ -293,7 +293,7 @@ internal sealed class SummitRosterCompatibility
         if (_patchAttempted || _harmony == null)
             return;
 
-        System.Type summitRosterType = FindSummitRosterType();
+        Type summitRosterType = FindSummitRosterType();
         if (summitRosterType == null)
             return;
 
@@ -308,7 +308,7 @@ internal sealed class SummitRosterCompatibility
         _harmony.Patch(targetMethod, postfix: new HarmonyMethod(patchMethod));
     }
 
-    private static System.Type FindSummitRosterType()
+    private static Type FindSummitRosterType()
     {
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
@@ -317,7 +317,7 @@ internal sealed class SummitRosterCompatibility
 
             // Within each assembly, the ProgressMap name is tried before the SummitRoster name.
             // The first assembly that has either one wins.
-            System.Type type = assembly.GetType(ProgressMapTypeName, false);
+            Type type = assembly.GetType(ProgressMapTypeName, false);
             if (type != null)
                 return type;
 
@@ -388,7 +388,7 @@ internal sealed class SummitRosterCompatibility
         }
     }
 
-    private UnityEngine.Component FindCurrentSummitRosterInstance()
+    private Component FindCurrentSummitRosterInstance()
     {
         if (_cachedSummitRosterType == null)
             return null;
@@ -398,7 +398,7 @@ internal sealed class SummitRosterCompatibility
         // instance under the current canvas is preferred, and the first other active one is the
         // fallback.
         var instanceField = AccessTools.Field(_cachedSummitRosterType, "Instance");
-        var currentInstance = instanceField?.GetValue(null) as UnityEngine.Component;
+        var currentInstance = instanceField?.GetValue(null) as Component;
         if (currentInstance != null && currentInstance.gameObject != null && currentInstance.gameObject.activeInHierarchy)
             return currentInstance;
 
@@ -406,7 +406,7 @@ internal sealed class SummitRosterCompatibility
         if (roots == null)
             return null;
 
-        UnityEngine.Component sameSceneFallback = null;
+        Component sameSceneFallback = null;
         foreach (UnityEngine.Object root in roots)
         {
             if (root is not Component rosterComponent || rosterComponent == null || rosterComponent.gameObject == null)
@@ -423,7 +423,7 @@ internal sealed class SummitRosterCompatibility
         return sameSceneFallback;
     }
 
-    private bool IsInstanceForCurrentCanvas(UnityEngine.Component component)
+    private bool IsInstanceForCurrentCanvas(Component component)
     {
         if (component == null || _canvas == null)
             return false;
@@ -431,7 +431,7 @@ internal sealed class SummitRosterCompatibility
         // Any Canvas under the component, including an inactive one, decides the match by itself.
         // Only a component with no canvas of its own falls through to the ancestor walk and then
         // the scene check.
-        UnityEngine.Canvas nestedCanvas = component.GetComponentInChildren<UnityEngine.Canvas>(true);
+        Canvas nestedCanvas = component.GetComponentInChildren<Canvas>(true);
         if (nestedCanvas != null)
             return nestedCanvas == _canvas;
 
@@ -448,7 +448,7 @@ internal sealed class SummitRosterCompatibility
         return component.gameObject.scene == _canvas.gameObject.scene;
     }
 
-    private void SetCanvas(UnityEngine.Canvas canvas)
+    private void SetCanvas(Canvas canvas)
     {
         // When SR swaps its canvas, restore the old bar/labels before forgetting them.
         int instanceId = canvas != null ? canvas.GetInstanceID() : 0;
@@ -507,8 +507,8 @@ internal sealed class SummitRosterCompatibility
         if (_canvas != null && _canvas.gameObject != null && _canvas.gameObject.activeInHierarchy)
             return _canvas;
 
-        Canvas[] canvases = Resources.FindObjectsOfTypeAll<UnityEngine.Canvas>();
-        foreach (UnityEngine.Canvas candidate in canvases)
+        Canvas[] canvases = Resources.FindObjectsOfTypeAll<Canvas>();
+        foreach (Canvas candidate in canvases)
         {
             if (candidate == null || !candidate.gameObject.activeInHierarchy || candidate.gameObject.name != CanvasName)
                 continue;
